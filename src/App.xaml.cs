@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace Cyvitec.Windows;
+
+public partial class App : System.Windows.Application
+{
+}
