@@ -138,8 +138,10 @@ namespace Cyvitec.Windows.Services {
         public BackendApiClient() {
             this._httpClient = new System.Net.Http.HttpClient();
             // DefaultBaseUrl ends with "/". Without that slash, relative paths would replace the
-            // last segment of the base address instead of being appended to it.
-            this._httpClient.BaseAddress = new System.Uri(DefaultBaseUrl);
+            // last segment of the base address instead of being appended to it. The appSettings
+            // key BackendBaseUrl, when set, points the client at another backend.
+            string baseUrl = System.Configuration.ConfigurationManager.AppSettings["BackendBaseUrl"];
+            this._httpClient.BaseAddress = new System.Uri(string.IsNullOrWhiteSpace(baseUrl) ? DefaultBaseUrl : baseUrl);
             // The 20-second limit covers the whole request, including reading the buffered body.
             // When it runs out, the call fails with a TaskCanceledException rather than a
             // BackendApiException.

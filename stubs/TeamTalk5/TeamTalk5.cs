@@ -1,0 +1,4 @@
+namespace BearWare
+{
+    public class TeamTalk5 { }
+}
