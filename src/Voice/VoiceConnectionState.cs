@@ -1,0 +1,9 @@
+namespace Cyvitec.Windows.Voice
+{
+    public enum VoiceConnectionState
+    {
+        Disconnected,
+        Connecting,
+        Connected
+    }
+}
