@@ -48,7 +48,7 @@ namespace Cyvitec.Windows.Tests {
                 try { context = _listener.GetContext(); } catch (Exception) { return; }
                 var request = new ReceivedRequest {
                     Method = context.Request.HttpMethod,
-                    Path = context.Request.Url.PathAndQuery.TrimStart('/'),
+                    Path = context.Request.RawUrl.TrimStart('/'),
                     Authorization = context.Request.Headers["Authorization"]
                 };
                 using (var reader = new StreamReader(context.Request.InputStream, Encoding.UTF8)) request.Body = reader.ReadToEnd();
@@ -65,6 +65,28 @@ namespace Cyvitec.Windows.Tests {
 
         public void Dispose() {
             _listener.Close();
+        }
+    }
+
+    /// <summary>
+    /// Test helper: points the per-user data folder (LOCALAPPDATA on Windows, XDG_DATA_HOME under
+    /// Mono) at a fresh temporary folder, so the stores write there.
+    /// </summary>
+    public sealed class TempAppData : IDisposable {
+        public readonly string Folder = Path.Combine(Path.GetTempPath(), "cyvitec-tests-" + Guid.NewGuid().ToString("N"));
+
+        public TempAppData() {
+            Directory.CreateDirectory(Folder);
+            Environment.SetEnvironmentVariable("LOCALAPPDATA", Folder);
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Folder);
+        }
+
+        public string CyvitecFile(string name) {
+            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Cyvitec", name);
+        }
+
+        public void Dispose() {
+            try { Directory.Delete(Folder, true); } catch (IOException) { }
         }
     }
 }
