@@ -1845,6 +1845,7 @@ namespace Cyvitec.Windows
         {
             RefreshChannelIndicatorsAndHistory();
             var channel = _voiceClient.ActiveChannel;
+            StageChannelHeading.Visibility = channel == null ? Visibility.Collapsed : Visibility.Visible;
             if (channel == null)
             {
                 ActiveChannelText.Text = string.Empty;
