@@ -289,10 +289,10 @@ namespace Cyvitec.Windows
             Form.Children.Add(button);
         }
 
-        protected Task<ManagementData> Send(string path, HttpMethod method,
+        protected Task<ManagementData> Send(string path, HttpMethod method = null,
             Dictionary<string, object> body = null)
         {
-            return Session.Send(path, method, body, Cancellation.Token);
+            return Session.Send(path, method ?? HttpMethod.Get, body, Cancellation.Token);
         }
 
         /// <summary>

@@ -19,7 +19,7 @@ namespace Cyvitec.Windows
         private readonly LoginResponse _googleProfile;
         private bool _regionsLoaded;
 
-        public RegistrationWindow(BackendApiClient apiClient, CancellationToken cancellationToken, LoginResponse googleProfile)
+        public RegistrationWindow(BackendApiClient apiClient, CancellationToken cancellationToken, LoginResponse googleProfile = null)
         {
             _apiClient = apiClient ?? throw new ArgumentNullException(nameof(apiClient));
             // The token is kept and passed to every backend call; cancelling it makes those calls
