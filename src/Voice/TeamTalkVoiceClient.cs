@@ -582,6 +582,7 @@ namespace Cyvitec.Windows.Voice
             _inputLevel = 0;
             ActiveChannel = null;
             ActiveSpeaker = null;
+            Channels.Clear();
             Users.Clear();
             RaiseStateChanged();
         }
