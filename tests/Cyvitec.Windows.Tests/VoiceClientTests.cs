@@ -1,0 +1,163 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Windows.Threading;
+using BearWare;
+using Cyvitec.Windows.Models;
+using Cyvitec.Windows.Voice;
+using Xunit;
+
+namespace Cyvitec.Windows.Tests {
+    /// <summary>
+    /// TeamTalkVoiceClient as MainWindow drives it, against the TeamTalk stand-in's in-process
+    /// server; its own message timer runs while Pump runs the dispatcher.
+    /// </summary>
+    public class VoiceClientTests : IDisposable {
+        private readonly List<TeamTalkVoiceClient> _clients = new List<TeamTalkVoiceClient>();
+        private readonly int _lobby;
+
+        public VoiceClientTests() {
+            TeamTalk5.ResetServer();
+            _lobby = TeamTalk5.AddServerChannel(1, "Lobi", "Santai");
+        }
+
+        public void Dispose() {
+            foreach (TeamTalkVoiceClient client in _clients) client.Dispose();
+            TeamTalk5.ResetServer();
+        }
+
+        private TeamTalkVoiceClient Connect(string username) {
+            var client = new TeamTalkVoiceClient();
+            _clients.Add(client);
+            client.Configure(new ServerConnectConfig { Name = "Utama", Host = "127.0.0.1", TcpPort = 10333, UdpPort = 10333, Username = username, Nickname = username.ToUpperInvariant(), Password = "rahasia" });
+            client.Connect();
+            return client;
+        }
+
+        private TeamTalkVoiceClient JoinLobby(string username) {
+            TeamTalkVoiceClient client = Connect(username);
+            Pump();
+            client.JoinChannel(client.Channels.Single(channel => channel.Id == _lobby));
+            Pump();
+            return client;
+        }
+
+        private static void Pump() {
+            var frame = new DispatcherFrame();
+            Dispatcher dispatcher = Dispatcher.CurrentDispatcher;
+            using (new Timer(_ => dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(() => frame.Continue = false)), null, 300, Timeout.Infinite))
+                Dispatcher.PushFrame(frame);
+        }
+
+        [Fact]
+        public void ConnectListsChannelsWithPrivateRoomsFolded() {
+            int room = TeamTalk5.AddServerChannel(_lobby, "__SBR_PRIVATE_CP7");
+            TeamTalkVoiceClient budi = Connect("budi");
+            Assert.Equal(VoiceConnectionState.Connecting, budi.ConnectionState);
+            Pump();
+            Assert.Equal(VoiceConnectionState.Connected, budi.ConnectionState);
+            Assert.Equal(new[] { "ROOT CH", "Lobi" }, budi.Channels.Select(channel => channel.Name));
+
+            TeamTalkVoiceClient sari = Connect("sari");
+            Pump();
+            sari.JoinChannel(new ChannelModel { Id = room });
+            Pump();
+            Assert.Equal(_lobby, sari.ActiveChannel.Id);
+            Assert.Equal(1, budi.Channels.Single(channel => channel.Id == _lobby).UserCount);
+        }
+
+        [Fact]
+        public void JoinFillsActiveChannelAndUsers() {
+            TeamTalkVoiceClient budi = JoinLobby("budi");
+            JoinLobby("sari");
+            Pump();
+            Assert.Equal("Lobi", budi.ActiveChannel.Name);
+            Assert.Equal(new[] { "budi", "sari" }, budi.Users.Select(user => user.Username).OrderBy(name => name));
+        }
+
+        [Fact]
+        public void TransmitFollowsChannelPolicy() {
+            TeamTalkVoiceClient budi = JoinLobby("budi");
+            TeamTalkVoiceClient sari = JoinLobby("sari");
+            budi.ApplyChannelPolicy(true, false, false);
+            budi.StartTransmit();
+            Assert.False(budi.IsTransmitting);
+
+            budi.ApplyChannelPolicy(false, false, false);
+            budi.StartTransmit();
+            Assert.True(budi.IsTransmitting);
+            Pump();
+            Assert.True(sari.Users.Single(user => user.Username == "budi").IsTalking);
+            Assert.Equal("budi", sari.ActiveSpeaker.Username);
+        }
+
+        [Fact]
+        public void StageControlReachesTheOtherClientInTheSameChannel() {
+            TeamTalkVoiceClient budi = JoinLobby("budi");
+            TeamTalkVoiceClient sari = Connect("sari");
+            Pump();
+            string like = StageProtocol.Encode(new string('c', 64), true);
+            Assert.False(budi.SendStageControl(sari.MyUserId, "sari", like));
+
+            sari.JoinChannel(sari.Channels.Single(channel => channel.Id == _lobby));
+            Pump();
+            StageControlMessage received = null;
+            sari.StageControlReceived += (sender, message) => received = message;
+            Assert.False(budi.SendStageControl(sari.MyUserId, "orang-lain", like));
+            Assert.True(budi.SendStageControl(sari.MyUserId, "sari", like));
+            Pump();
+            Assert.True(received.IsLike);
+            Assert.Equal("budi", received.Username);
+            Assert.Equal(new string('c', 64), received.Receipt);
+        }
+
+        [Fact]
+        public void PrivateMessageNudgesTheRecipient() {
+            TeamTalkVoiceClient budi = JoinLobby("budi");
+            TeamTalkVoiceClient sari = JoinLobby("sari");
+            int nudges = 0;
+            sari.MessageReceived += (sender, args) => nudges++;
+            Assert.False(budi.SendPrivateMessage("andi", "halo"));
+            Assert.True(budi.SendPrivateMessage("SARI", "halo"));
+            Pump();
+            Assert.Equal(1, nudges);
+        }
+
+        [Fact]
+        public void LocalAudioReachesOnlyTheSameUser() {
+            TeamTalkVoiceClient budi = JoinLobby("budi");
+            JoinLobby("sari");
+            Pump();
+            UserModel sari = budi.Users.Single(user => user.Username == "sari");
+            budi.SetUserAudio(new UserModel { Id = sari.Id, Username = "andi" }, true, 10);
+            Assert.False(budi.Users.Single(user => user.Id == sari.Id).LocalMuted);
+
+            budi.SetUserAudio(sari, true, 40);
+            UserModel updated = budi.Users.Single(user => user.Id == sari.Id);
+            Assert.True(updated.LocalMuted);
+            Assert.Equal(40, updated.LocalVolume);
+        }
+
+        [Fact]
+        public void LoginErrorDisconnects() {
+            TeamTalk5.RefuseNextLogin("Akun TeamTalk ditolak.");
+            TeamTalkVoiceClient budi = Connect("budi");
+            Pump();
+            Assert.Equal(VoiceConnectionState.Disconnected, budi.ConnectionState);
+            Assert.Equal("Akun TeamTalk ditolak.", budi.LastError);
+        }
+
+        [Fact]
+        public void LostConnectionClearsChannelsAsDisconnectDoes() {
+            TeamTalkVoiceClient budi = JoinLobby("budi");
+            Assert.NotEmpty(budi.Channels);
+            TeamTalk5.ResetServer();
+            Pump();
+            Assert.Equal(VoiceConnectionState.Disconnected, budi.ConnectionState);
+            Assert.Null(budi.ActiveChannel);
+            Assert.Empty(budi.Channels);
+            Assert.Empty(budi.Users);
+        }
+    }
+}
