@@ -37,6 +37,19 @@ namespace Cyvitec.Windows.Tests {
         }
 
         [Fact]
+        public void DeviceListsStartWithWindowsDefault() {
+            var inputs = AudioDeviceService.GetInputDevices();
+            var outputs = AudioDeviceService.GetOutputDevices();
+            Assert.Equal(-1, inputs[0].Id);
+            Assert.Equal("Perangkat bawaan Windows", outputs[0].Name);
+            int input = 0, output = 0;
+            BearWare.TeamTalkBase.GetDefaultSoundDevices(ref input, ref output);
+            Assert.Contains(inputs, device => device.Id == input);
+            Assert.DoesNotContain(inputs, device => device.Id == output);
+            Assert.Contains(outputs, device => device.Id == output);
+        }
+
+        [Fact]
         public void TransmittingUsesTxOutputLevelAndMute() {
             var audio = new AudioControlState { Output = 150, TxOutput = 30 };
             Assert.Equal(100, audio.EffectiveOutput(false));
