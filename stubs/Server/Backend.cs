@@ -133,7 +133,7 @@ namespace StandInServer
         /// <summary>
         /// Adds a route. The pattern is the path after the root, "{name}" standing for one segment
         /// that reaches the handler in Request.Params. A handler answers an object that is sent as
-        /// JSON with 200, a byte[] page (see Page), or throws ApiError.
+        /// JSON with 200, a page (see Page), a Uri to redirect to (302), or throws ApiError.
         /// </summary>
         private void Map(string method, string pattern, Func<Request, object> handler)
         {
@@ -184,6 +184,13 @@ namespace StandInServer
             {
                 status = 400;
                 answer = new Dictionary<string, object> { { "ok", false }, { "error", "invalid_request" }, { "detail", error.Message } };
+            }
+            var location = answer as Uri;
+            if (location != null)
+            {
+                context.Response.Redirect(location.AbsoluteUri);
+                context.Response.Close();
+                return;
             }
             var page = answer as Tuple<string, byte[]>;
             if (page != null) contentType = page.Item1;
