@@ -1,10 +1,16 @@
 // Stand-in for the TeamTalk 5 .NET SDK (BearWare), which no package registry serves, and for its
-// server and sound devices: only the members the client code calls. Every TeamTalk5 instance in
-// the process talks to one in-process server; calls queue events that GetMessage/ProcessMsg
-// deliver later, as the real SDK does. No audio data flows.
+// sound devices: only the members the client code calls. It is a network client of the stand-in
+// voice server (stubs/Server), speaking the line format of Wire.cs over TCP. What the server sends
+// is queued by a reader thread and applied and raised on the caller's thread by GetMessage and
+// ProcessMsg, as the real SDK does; the channels and users it answers are those it was sent.
+// No audio data flows.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
 
 namespace BearWare
 {
@@ -33,63 +39,21 @@ namespace BearWare
 
     public class TeamTalk5 : TeamTalkBase, IDisposable
     {
-        // The in-process server: its channels, the connected instances and the ids it hands out.
-        private static readonly List<Channel> ServerChannels = new List<Channel>();
-        private static readonly List<TeamTalk5> Clients = new List<TeamTalk5>();
-        private static int _nextUserId, _nextChannelId;
-        private static string _refusedLogin;
-
         private readonly Queue<TTMessage> _queue = new Queue<TTMessage>();
         private readonly HashSet<int> _muted = new HashSet<int>();
         private readonly Dictionary<int, int> _volumes = new Dictionary<int, int>();
-        private bool _connected, _loggedIn;
-        private User _me;
-        private int _lastCommand, _lastPlayback;
-
-        static TeamTalk5() { ResetServer(); }
+        private readonly Dictionary<int, Channel> _channels = new Dictionary<int, Channel>();
+        private readonly Dictionary<int, User> _users = new Dictionary<int, User>();
+        private TcpClient _client;
+        private StreamWriter _writer;
+        // Counts connections, so that what an earlier connection's reader queues late is dropped.
+        private int _connection;
+        private int _myId, _lastCommand, _lastPlayback;
 
         public TeamTalk5(bool poll_based) { }
 
-        /// <summary>
-        /// For tests: restarts the server with only the root channel (id 1); every connected
-        /// instance loses its connection (OnConnectionLost) and ids start again.
-        /// </summary>
-        public static void ResetServer()
-        {
-            foreach (var client in Clients.ToList())
-            {
-                client.Disconnect();
-                client.Post(() => client.OnConnectionLost?.Invoke());
-            }
-            ServerChannels.Clear();
-            ServerChannels.Add(new Channel { nChannelID = 1, szName = string.Empty, szTopic = string.Empty });
-            _nextUserId = 1;
-            _nextChannelId = 2;
-            _refusedLogin = null;
-        }
-
-        /// <summary>
-        /// For tests: adds a channel under parentId (1 is the root) and returns its id; logged-in
-        /// instances get OnCmdChannelNew.
-        /// </summary>
-        public static int AddServerChannel(int parentId, string name, string topic = "")
-        {
-            var channel = new Channel { nChannelID = _nextChannelId++, nParentID = parentId, szName = name, szTopic = topic };
-            ServerChannels.Add(channel);
-            foreach (var client in LoggedIn) client.Post(() => client.OnCmdChannelNew?.Invoke(channel));
-            return channel.nChannelID;
-        }
-
-        /// <summary>
-        /// For tests: the next DoLogin is refused with OnCmdError carrying this message.
-        /// </summary>
-        public static void RefuseNextLogin(string errorMessage)
-        {
-            _refusedLogin = errorMessage;
-        }
-
-        // The client subscribes to all of these; the stand-in never raises the failure, channel
-        // update/remove, audio block and internal error events.
+        // The client subscribes to all of these; the stand-in never raises the audio block and
+        // internal error events.
 #pragma warning disable CS0067
         public event Action OnConnectionSuccess;
         public event Action OnConnectionFailed;
@@ -111,28 +75,22 @@ namespace BearWare
         public event Action<TextMessage> OnCmdUserTextMessage;
 #pragma warning restore CS0067
 
-        private static IEnumerable<TeamTalk5> LoggedIn { get { return Clients.Where(client => client._loggedIn); } }
+        private bool LoggedIn { get { return _myId > 0; } }
 
-        private void Post(Action raise)
+        // Queues an event of the given connection; called from its reader thread.
+        private void Post(int connection, Action raise)
         {
-            _queue.Enqueue(new TTMessage { raise = raise });
+            lock (_queue)
+                if (connection == _connection) _queue.Enqueue(new TTMessage { raise = raise });
         }
 
-        // Queues OnCmdSuccess for a new command id and returns the id.
-        private int Success()
+        // Sends a command with a new command id and returns the id, or -1 with no connection.
+        private int Command(string verb, params object[] fields)
         {
+            if (_writer == null) return -1;
             int command = ++_lastCommand;
-            Post(() => OnCmdSuccess?.Invoke(command));
+            try { Wire.Send(_writer, verb, command, fields); } catch (IOException) { return -1; }
             return command;
-        }
-
-        // Queues a user event about this instance's user to every logged-in instance, or only to
-        // the others.
-        private void PostUser(Func<TeamTalk5, Action<User>> pick, bool othersOnly = false)
-        {
-            User user = _me;
-            foreach (var client in LoggedIn.Where(client => !othersOnly || client != this))
-                client.Post(() => pick(client)?.Invoke(client.View(user)));
         }
 
         // Mute and volume are local to each instance, as in the SDK: the user as this instance sees it.
@@ -147,9 +105,12 @@ namespace BearWare
 
         public bool GetMessage(ref TTMessage pMsg, int nWaitMs)
         {
-            if (_queue.Count == 0) return false;
-            pMsg = _queue.Dequeue();
-            return true;
+            lock (_queue)
+            {
+                if (_queue.Count == 0) return false;
+                pMsg = _queue.Dequeue();
+                return true;
+            }
         }
 
         public void ProcessMsg(TTMessage msg)
@@ -159,127 +120,178 @@ namespace BearWare
 
         public bool Connect(string szHostAddress, int nTcpPort, int nUdpPort, int nLocalTcpPort, int nLocalUdpPort, bool bEncrypted)
         {
-            if (_connected) return false;
-            _connected = true;
-            Clients.Add(this);
-            Post(() => OnConnectionSuccess?.Invoke());
+            if (_client != null) return false;
+            var client = _client = new TcpClient();
+            int connection;
+            lock (_queue) connection = ++_connection;
+            new Thread(() => Run(client, szHostAddress, nTcpPort, connection)) { IsBackground = true }.Start();
             return true;
+        }
+
+        // The connection's reader thread: connects, then queues each line the server sends.
+        private void Run(TcpClient client, string host, int port, int connection)
+        {
+            try { client.Connect(host, port); }
+            catch (Exception)
+            {
+                Post(connection, () => { Disconnect(); OnConnectionFailed?.Invoke(); });
+                return;
+            }
+            try
+            {
+                var writer = new StreamWriter(client.GetStream(), new UTF8Encoding(false));
+                Post(connection, () => { _writer = writer; OnConnectionSuccess?.Invoke(); });
+                var reader = new StreamReader(client.GetStream(), Encoding.UTF8);
+                string line;
+                while ((line = reader.ReadLine()) != null)
+                {
+                    string[] fields = Wire.Fields(line);
+                    Post(connection, () => Receive(fields));
+                }
+            }
+            catch (Exception) { }
+            Post(connection, () => { Disconnect(); OnConnectionLost?.Invoke(); });
+        }
+
+        // Applies what the server sent to this client's view of the server and raises its event.
+        private void Receive(string[] fields)
+        {
+            switch (fields[0])
+            {
+                case "ok":
+                    OnCmdSuccess?.Invoke(int.Parse(fields[1]));
+                    break;
+                case "error":
+                    OnCmdError?.Invoke(int.Parse(fields[1]), new ClientErrorMsg { szErrorMsg = fields[2] });
+                    break;
+                case "me":
+                    _myId = int.Parse(fields[1]);
+                    OnCmdMyselfLoggedIn?.Invoke(_myId, new UserAccount());
+                    break;
+                case "channel":
+                    Channel channel = Wire.ToChannel(fields, 2);
+                    if (fields[1] == "remove") _channels.Remove(channel.nChannelID);
+                    else _channels[channel.nChannelID] = channel;
+                    (fields[1] == "new" ? OnCmdChannelNew : fields[1] == "remove" ? OnCmdChannelRemove : OnCmdChannelUpdate)?.Invoke(channel);
+                    break;
+                case "user":
+                    User user = Wire.ToUser(fields, 2);
+                    if (fields[1] == "loggedout") _users.Remove(user.nUserID);
+                    else _users[user.nUserID] = fields[1] == "left" ? new User { nUserID = user.nUserID, szUsername = user.szUsername,
+                        szNickname = user.szNickname, nStatusMode = user.nStatusMode, szStatusMsg = user.szStatusMsg, uUserType = user.uUserType } : user;
+                    Action<User> raise;
+                    switch (fields[1])
+                    {
+                        case "loggedin": raise = OnCmdUserLoggedIn; break;
+                        case "loggedout": raise = OnCmdUserLoggedOut; break;
+                        case "joined": raise = OnCmdUserJoinedChannel; break;
+                        case "left": raise = OnCmdUserLeftChannel; break;
+                        case "state": raise = OnUserStateChange; break;
+                        default: raise = OnCmdUserUpdate; break;
+                    }
+                    raise?.Invoke(View(user));
+                    break;
+                case "text":
+                    OnCmdUserTextMessage?.Invoke(new TextMessage { nMsgType = (TextMsgType)int.Parse(fields[1]), nFromUserID = int.Parse(fields[2]),
+                        szFromUsername = fields[3], nToUserID = int.Parse(fields[4]), szMessage = fields[5], bMore = fields[6] == "1" });
+                    break;
+            }
         }
 
         public bool Disconnect()
         {
-            if (_loggedIn)
+            lock (_queue)
             {
-                if (_me.nChannelID > 0) PostUser(client => client.OnCmdUserLeftChannel, true);
-                PostUser(client => client.OnCmdUserLoggedOut, true);
+                _connection++;
+                _queue.Clear();
             }
-            Clients.Remove(this);
-            _connected = _loggedIn = false;
-            _queue.Clear();
+            if (_client != null) _client.Close();
+            _client = null;
+            _writer = null;
+            _myId = 0;
+            _channels.Clear();
+            _users.Clear();
             return true;
         }
 
         public int DoLogin(string szNickname, string szUsername, string szPassword)
         {
-            if (!_connected) return -1;
-            if (_refusedLogin != null)
-            {
-                int command = ++_lastCommand;
-                var error = new ClientErrorMsg { szErrorMsg = _refusedLogin };
-                _refusedLogin = null;
-                Post(() => OnCmdError?.Invoke(command, error));
-                return command;
-            }
-            _me = new User { nUserID = _nextUserId++, szNickname = szNickname, szUsername = szUsername,
-                szStatusMsg = string.Empty, uUserType = UserType.USERTYPE_DEFAULT };
-            _loggedIn = true;
-            int userId = _me.nUserID;
-            Post(() => OnCmdMyselfLoggedIn?.Invoke(userId, new UserAccount()));
-            PostUser(client => client.OnCmdUserLoggedIn, true);
-            return Success();
+            return Command("login", szNickname, szUsername, szPassword);
         }
 
         public int DoJoinChannelByID(int nChannelID, string szPassword)
         {
-            if (!_loggedIn || !ServerChannels.Any(channel => channel.nChannelID == nChannelID)) return -1;
-            if (_me.nChannelID > 0) PostUser(client => client.OnCmdUserLeftChannel);
-            _me.nChannelID = nChannelID;
-            PostUser(client => client.OnCmdUserJoinedChannel);
-            return Success();
+            if (!LoggedIn || !_channels.ContainsKey(nChannelID)) return -1;
+            return Command("join", nChannelID);
         }
 
         public int DoTextMessage(TextMessage lpTextMessage)
         {
-            var target = LoggedIn.FirstOrDefault(client => client._me.nUserID == lpTextMessage.nToUserID);
-            if (!_loggedIn || target == null) return -1;
-            lpTextMessage.nFromUserID = _me.nUserID;
-            lpTextMessage.szFromUsername = _me.szUsername;
-            target.Post(() => target.OnCmdUserTextMessage?.Invoke(lpTextMessage));
-            return Success();
+            if (!LoggedIn || !_users.ContainsKey(lpTextMessage.nToUserID)) return -1;
+            return Command("text", (int)lpTextMessage.nMsgType, lpTextMessage.nToUserID, lpTextMessage.szMessage, lpTextMessage.bMore ? 1 : 0);
         }
 
         public int DoChangeStatus(int nStatusMode, string szStatusMessage)
         {
-            if (!_loggedIn) return -1;
-            _me.nStatusMode = nStatusMode;
-            _me.szStatusMsg = szStatusMessage;
-            PostUser(client => client.OnCmdUserUpdate);
-            return Success();
+            if (!LoggedIn) return -1;
+            return Command("status", nStatusMode, szStatusMessage);
         }
 
         public int DoChangeNickname(string szNewNick)
         {
-            if (!_loggedIn) return -1;
-            _me.szNickname = szNewNick;
-            PostUser(client => client.OnCmdUserUpdate);
-            return Success();
+            if (!LoggedIn) return -1;
+            return Command("nick", szNewNick);
         }
 
         // Voice transmission sets USERSTATE_VOICE on this user, which the others see as a state change.
         public bool EnableVoiceTransmission(bool bEnable)
         {
-            if (_loggedIn && ((_me.uUserState & UserState.USERSTATE_VOICE) != 0) != bEnable)
-            {
-                _me.uUserState ^= UserState.USERSTATE_VOICE;
-                PostUser(client => client.OnUserStateChange, true);
-            }
+            User me;
+            if (!LoggedIn || !_users.TryGetValue(_myId, out me) || ((me.uUserState & UserState.USERSTATE_VOICE) != 0) == bEnable) return true;
+            me.uUserState ^= UserState.USERSTATE_VOICE;
+            _users[_myId] = me;
+            try { Wire.Send(_writer, "voice", bEnable ? 1 : 0); } catch (IOException) { }
             return true;
         }
 
-        public int GetMyUserID() { return _loggedIn ? _me.nUserID : 0; }
+        public int GetMyUserID() { return _myId; }
 
-        public int GetMyChannelID() { return _loggedIn ? _me.nChannelID : 0; }
+        public int GetMyChannelID()
+        {
+            User me;
+            return LoggedIn && _users.TryGetValue(_myId, out me) ? me.nChannelID : 0;
+        }
 
         public bool GetUser(int nUserID, ref User lpUser)
         {
-            var found = LoggedIn.FirstOrDefault(client => client._me.nUserID == nUserID);
-            if (!_loggedIn || found == null) return false;
-            lpUser = View(found._me);
+            User found;
+            if (!LoggedIn || !_users.TryGetValue(nUserID, out found)) return false;
+            lpUser = View(found);
             return true;
         }
 
         public bool GetServerUsers(out User[] lpUsers)
         {
-            lpUsers = LoggedIn.Select(client => View(client._me)).ToArray();
-            return _loggedIn;
+            lpUsers = _users.Values.Select(View).ToArray();
+            return LoggedIn;
         }
 
         public bool GetChannelUsers(int nChannelID, out User[] lpUsers)
         {
-            lpUsers = LoggedIn.Where(client => client._me.nChannelID == nChannelID).Select(client => View(client._me)).ToArray();
-            return _loggedIn;
+            lpUsers = _users.Values.Where(user => user.nChannelID == nChannelID).Select(View).ToArray();
+            return LoggedIn;
         }
 
         public bool GetServerChannels(out Channel[] lpChannels)
         {
-            lpChannels = ServerChannels.ToArray();
-            return _loggedIn;
+            lpChannels = _channels.Values.OrderBy(channel => channel.nChannelID).ToArray();
+            return LoggedIn;
         }
 
         public bool GetClientStatistics(ref ClientStatistics lpClientStatistics)
         {
             lpClientStatistics = new ClientStatistics();
-            return _connected;
+            return _writer != null;
         }
 
         public bool SetUserMute(int nUserID, StreamType nStreamType, bool bMute)

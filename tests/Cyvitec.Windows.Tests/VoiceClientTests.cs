@@ -6,31 +6,36 @@ using System.Windows.Threading;
 using BearWare;
 using Cyvitec.Windows.Models;
 using Cyvitec.Windows.Voice;
+using StandInServer;
 using Xunit;
 
 namespace Cyvitec.Windows.Tests {
     /// <summary>
-    /// TeamTalkVoiceClient as MainWindow drives it, against the TeamTalk stand-in's in-process
-    /// server; its own message timer runs while Pump runs the dispatcher.
+    /// TeamTalkVoiceClient as MainWindow drives it, against the stand-in voice server started here on
+    /// a free loopback port; its own message timer runs while Pump runs the dispatcher.
     /// </summary>
     public class VoiceClientTests : IDisposable {
         private readonly List<TeamTalkVoiceClient> _clients = new List<TeamTalkVoiceClient>();
-        private readonly int _lobby;
+        private readonly VoiceServer _server = new VoiceServer(new[] {
+            new ChannelRecord { Id = 1, Name = "" },
+            new ChannelRecord { Id = 2, ParentId = 1, Name = "Lobi", Topic = "Santai" } });
+        private const int _lobby = 2;
 
         public VoiceClientTests() {
-            TeamTalk5.ResetServer();
-            _lobby = TeamTalk5.AddServerChannel(1, "Lobi", "Santai");
+            _server.Start(0);
         }
 
         public void Dispose() {
             foreach (TeamTalkVoiceClient client in _clients) client.Dispose();
-            TeamTalk5.ResetServer();
+            _server.Dispose();
         }
 
+        // Connects with the voice login that connect-config would have issued; "tamu" gets none.
         private TeamTalkVoiceClient Connect(string username) {
+            if (username != "tamu") _server.IssueLogin(username, "rahasia-" + username);
             var client = new TeamTalkVoiceClient();
             _clients.Add(client);
-            client.Configure(new ServerConnectConfig { Name = "Utama", Host = "127.0.0.1", TcpPort = 10333, UdpPort = 10333, Username = username, Nickname = username.ToUpperInvariant(), Password = "rahasia" });
+            client.Configure(new ServerConnectConfig { Name = "Utama", Host = "127.0.0.1", TcpPort = _server.Port, UdpPort = _server.Port, Username = username, Nickname = username.ToUpperInvariant(), Password = "rahasia-" + username });
             client.Connect();
             return client;
         }
@@ -52,7 +57,7 @@ namespace Cyvitec.Windows.Tests {
 
         [Fact]
         public void ConnectListsChannelsWithPrivateRoomsFolded() {
-            int room = TeamTalk5.AddServerChannel(_lobby, "__SBR_PRIVATE_CP7");
+            int room = _server.AddChannel(_lobby, "__SBR_PRIVATE_CP7");
             TeamTalkVoiceClient budi = Connect("budi");
             Assert.Equal(VoiceConnectionState.Connecting, budi.ConnectionState);
             Pump();
@@ -141,18 +146,17 @@ namespace Cyvitec.Windows.Tests {
 
         [Fact]
         public void LoginErrorDisconnects() {
-            TeamTalk5.RefuseNextLogin("Akun TeamTalk ditolak.");
-            TeamTalkVoiceClient budi = Connect("budi");
+            TeamTalkVoiceClient tamu = Connect("tamu");
             Pump();
-            Assert.Equal(VoiceConnectionState.Disconnected, budi.ConnectionState);
-            Assert.Equal("Akun TeamTalk ditolak.", budi.LastError);
+            Assert.Equal(VoiceConnectionState.Disconnected, tamu.ConnectionState);
+            Assert.Equal("Username atau password TeamTalk tidak benar.", tamu.LastError);
         }
 
         [Fact]
         public void LostConnectionClearsChannelsAsDisconnectDoes() {
             TeamTalkVoiceClient budi = JoinLobby("budi");
             Assert.NotEmpty(budi.Channels);
-            TeamTalk5.ResetServer();
+            _server.DropUser("budi");
             Pump();
             Assert.Equal(VoiceConnectionState.Disconnected, budi.ConnectionState);
             Assert.Null(budi.ActiveChannel);
