@@ -86,13 +86,13 @@ namespace Cyvitec.Windows.Voice
         }
 
         /// <summary>
-        /// Only the StopTransmit call raises StateChanged here; the switch to Disconnected itself
-        /// is not announced.
+        /// The state switches to Disconnected first, so the StateChanged raised by StopTransmit
+        /// announces it.
         /// </summary>
         public void Disconnect()
         {
-            StopTransmit();
             ConnectionState = VoiceConnectionState.Disconnected;
+            StopTransmit();
         }
 
         public void JoinChannel(ChannelModel channel)

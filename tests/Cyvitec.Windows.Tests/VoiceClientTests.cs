@@ -163,5 +163,15 @@ namespace Cyvitec.Windows.Tests {
             Assert.Empty(budi.Channels);
             Assert.Empty(budi.Users);
         }
+
+        [Fact]
+        public void PreviewClientAnnouncesDisconnect() {
+            var preview = new MockVoiceClient();
+            var seen = new List<VoiceConnectionState>();
+            preview.StateChanged += (sender, e) => seen.Add(preview.ConnectionState);
+            preview.Connect();
+            preview.Disconnect();
+            Assert.Equal(VoiceConnectionState.Disconnected, seen.Last());
+        }
     }
 }
