@@ -30,6 +30,7 @@ namespace Cyvitec.Windows
         private DispatcherTimer _desktopTimer;
         private bool _desktopClosed;
         private bool _desktopBusy;
+        private bool _sessionRefreshPending;
         private bool _rosterBusy;
         private DateTime _rosterRefreshAt;
         private string _rosterSignature;
@@ -349,6 +350,8 @@ namespace Cyvitec.Windows
                 // The default hint comes back only after any runtime notice has had its 10
                 // seconds.
                 if (DateTime.UtcNow >= _noticeUntil) { UserProfileHint.Text = "Klik ganda: profil · Klik kanan: aksi"; UserProfileHint.ToolTip = null; }
+                // A saved session whose check failed is checked again, which fills the server list.
+                if (_sessionRefreshPending) await RefreshSavedSessionAsync();
                 RefreshChannelIndicatorsAndHistory();
                 var statistics = _voiceClient.ReadStatistics();
                 TrafficText.Text = string.Format("RX: {0:0.0} KiB / TX: {1:0.0} KiB", statistics.ReceivedBytes / 1024D, statistics.SentBytes / 1024D);
@@ -1154,6 +1157,7 @@ namespace Cyvitec.Windows
         }
         private async Task RefreshSavedSessionAsync()
         {
+            _sessionRefreshPending = false;
             if (_authSession == null || string.IsNullOrWhiteSpace(_authSession.Token)) return;
             var token = _authSession.Token;
             try
@@ -1185,12 +1189,13 @@ namespace Cyvitec.Windows
             }
             catch (BackendApiException exception)
             {
-                // Only a 401 drops the saved session. Network errors and timeouts keep it for a
-                // later retry.
+                // Only a 401 drops the saved session. Other failures, network errors and timeouts
+                // keep it; the error is shown and DesktopTick checks again.
                 if (exception.StatusCode == HttpStatusCode.Unauthorized) { new SessionStore().Clear(); _authSession = null; }
+                else { _sessionRefreshPending = true; ShowRuntimeNotice(exception.Message); }
             }
-            catch (HttpRequestException) { }
-            catch (TaskCanceledException) { }
+            catch (HttpRequestException) { _sessionRefreshPending = true; ShowRuntimeNotice("Backend Cyvitec tidak dapat dijangkau."); }
+            catch (TaskCanceledException) { _sessionRefreshPending = true; ShowRuntimeNotice("Waktu pemeriksaan akun habis."); }
             finally { RefreshAccountUi(); }
         }
         private async void AccountButton_Click(object sender, RoutedEventArgs e)

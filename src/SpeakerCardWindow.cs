@@ -72,9 +72,8 @@ public sealed class SpeakerCardWindow : Window
             // Disabled during the await so a second click cannot send a second like while the
             // first is pending.
             send.IsEnabled = false;
-            // On success the window closes right after the text is set, so the returned message is
-            // only seen when the call throws.
-            try { feedback.Text = await sendLike(); Close(); }
+            // The card stays open on success, so the returned message is shown like an error.
+            try { feedback.Text = await sendLike(); }
             catch (OperationCanceledException) { feedback.Text = "Konteks CH berubah."; }
             catch (Exception ex) { feedback.Text = ex.Message; }
             finally { send.IsEnabled = !own; }

@@ -63,6 +63,7 @@ public sealed class StageReactionWindow : Window
                 // Disabling the whole tab control blocks every reaction until the send finishes,
                 // so only one reaction is in flight at a time.
                 button.Click += async (_, _) => { tabs.IsEnabled = false; try { feedback.Text = await send(chosen); Close(); } catch (OperationCanceledException) { feedback.Text = "Konteks CH berubah."; } catch (Exception ex) { feedback.Text = ex.Message; } finally { tabs.IsEnabled = true; } };
+                ToolTipService.SetShowOnDisabled(button, true);
                 grid.Children.Add(button);
             }
         }
