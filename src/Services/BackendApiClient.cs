@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Runtime.Serialization;
@@ -7,6 +9,7 @@ using System.Runtime.Serialization.Json;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Web.Script.Serialization;
 using Cyvitec.Windows.Models;
 
 namespace Cyvitec.Windows.Services {
@@ -16,39 +19,39 @@ namespace Cyvitec.Windows.Services {
         /// dictionary instead of a typed contract. A blank token is rejected before anything is
         /// sent.
         /// </summary>
-        public async System.Threading.Tasks.Task<Cyvitec.Windows.Models.ManagementData> ManagementRequestAsync(string token, string path, System.Net.Http.HttpMethod method, System.Collections.Generic.Dictionary<string, object> payload, System.Threading.CancellationToken cancellation) {
+        public async Task<ManagementData> ManagementRequestAsync(string token, string path, HttpMethod method, Dictionary<string, object> payload, CancellationToken cancellation) {
             if (string.IsNullOrWhiteSpace(token)) {
-                throw new System.InvalidOperationException("Silakan masuk terlebih dahulu.");
+                throw new InvalidOperationException("Silakan masuk terlebih dahulu.");
             }
             // MaxJsonLength is 16777216 characters (16 × 1024 × 1024). Management responses longer
             // than that make Serialize or DeserializeObject throw.
-            System.Web.Script.Serialization.JavaScriptSerializer serializer = new System.Web.Script.Serialization.JavaScriptSerializer() { MaxJsonLength = 16777216 };
+            JavaScriptSerializer serializer = new JavaScriptSerializer() { MaxJsonLength = 16777216 };
             // The path is relative and has no leading slash, so it resolves under the BaseAddress
             // path. "api/v1/" is added here, so callers pass only the part after it, such as
             // "channels/editor".
-            using (System.Net.Http.HttpRequestMessage request = new System.Net.Http.HttpRequestMessage(method, "api/v1/" + path)) {
-                request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
+            using (HttpRequestMessage request = new HttpRequestMessage(method, "api/v1/" + path)) {
+                request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
                 // HttpMethod's equality operator compares method names, so this also matches a
                 // separately built GET instance. GET requests carry no body. Every other method
                 // always sends JSON, and a null payload is sent as "{}".
-                if (method != System.Net.Http.HttpMethod.Get) {
-                    request.Content = new System.Net.Http.StringContent(serializer.Serialize(payload ?? new System.Collections.Generic.Dictionary<string, object>()), System.Text.Encoding.UTF8, "application/json");
+                if (method != HttpMethod.Get) {
+                    request.Content = new StringContent(serializer.Serialize(payload ?? new Dictionary<string, object>()), Encoding.UTF8, "application/json");
                 }
-                using (System.Net.Http.HttpResponseMessage response = await this._httpClient.SendAsync(request, cancellation).ConfigureAwait(false)) {
+                using (HttpResponseMessage response = await _httpClient.SendAsync(request, cancellation).ConfigureAwait(false)) {
                     // The 404 check runs before the body is read, so a missing channel editor
                     // route gets its own message whatever body the server sends back. Other paths
                     // that return 404 fall through to the general handling below.
-                    if (response.StatusCode == System.Net.HttpStatusCode.NotFound && path.StartsWith("channels/editor", System.StringComparison.Ordinal)) {
+                    if (response.StatusCode == HttpStatusCode.NotFound && path.StartsWith("channels/editor", StringComparison.Ordinal)) {
                         throw new BackendApiException("Editor CH memerlukan pembaruan backend. Tarik revisi server yang menyertai aplikasi ini.", response.StatusCode);
                     }
                     string json = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
-                    Cyvitec.Windows.Models.ManagementData result;
+                    ManagementData result;
                     try {
                         // DeserializeObject throws ArgumentException on malformed JSON, which is
                         // turned into the generic invalid-response error. JSON that is not an
                         // object reaches ManagementData as a null dictionary.
-                        result = new Cyvitec.Windows.Models.ManagementData(serializer.DeserializeObject(json) as System.Collections.Generic.Dictionary<string, object>);
-                    } catch (System.ArgumentException) {
+                        result = new ManagementData(serializer.DeserializeObject(json) as Dictionary<string, object>);
+                    } catch (ArgumentException) {
                         throw new BackendApiException("Respons backend tidak valid.", response.StatusCode);
                     }
                     // Success needs both a 2xx status and a true "ok" flag in the body. A 200 with
@@ -65,21 +68,21 @@ namespace Cyvitec.Windows.Services {
         /// serialized with its runtime type, so it must be a data contract type. A null payload is
         /// sent as "{}" on non-GET methods.
         /// </summary>
-        public async System.Threading.Tasks.Task<T> CommunityRequestAsync<T>(string token, string path, System.Net.Http.HttpMethod method, object payload, System.Threading.CancellationToken cancellationToken) where T : Cyvitec.Windows.Models.ApiResult {
+        public async Task<T> CommunityRequestAsync<T>(string token, string path, HttpMethod method, object payload, CancellationToken cancellationToken) where T : ApiResult {
             if (string.IsNullOrWhiteSpace(token)) {
-                throw new System.InvalidOperationException("Silakan masuk terlebih dahulu.");
+                throw new InvalidOperationException("Silakan masuk terlebih dahulu.");
             }
-            using (System.Net.Http.HttpRequestMessage request = new System.Net.Http.HttpRequestMessage(method, "api/v1/" + path)) {
-                request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
-                if (method != System.Net.Http.HttpMethod.Get) {
-                    request.Content = new System.Net.Http.StringContent(payload == null ? "{}" : SerializePayload(payload), System.Text.Encoding.UTF8, "application/json");
+            using (HttpRequestMessage request = new HttpRequestMessage(method, "api/v1/" + path)) {
+                request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
+                if (method != HttpMethod.Get) {
+                    request.Content = new StringContent(payload == null ? "{}" : SerializePayload(payload), Encoding.UTF8, "application/json");
                 }
-                using (System.Net.Http.HttpResponseMessage response = await this._httpClient.SendAsync(request, cancellationToken).ConfigureAwait(false)) {
+                using (HttpResponseMessage response = await _httpClient.SendAsync(request, cancellationToken).ConfigureAwait(false)) {
                     string json = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
                     T result;
                     try {
                         result = Deserialize<T>(json);
-                    } catch (System.Runtime.Serialization.SerializationException) {
+                    } catch (SerializationException) {
                         throw new BackendApiException("Respons backend tidak valid.", response.StatusCode);
                     }
                     // A null result covers both an empty body and a body that could not be parsed,
@@ -98,7 +101,7 @@ namespace Cyvitec.Windows.Services {
         /// ToFriendlyMessage. "member_only" is matched here first, so on this path it does not get
         /// the server-access wording ToFriendlyMessage gives it.
         /// </summary>
-        private static string CommunityError(Cyvitec.Windows.Models.ApiResult result, System.Net.HttpStatusCode status) {
+        private static string CommunityError(ApiResult result, HttpStatusCode status) {
             string value;
             switch (result.Error) {
                 case "cooldown": case "reaction_cooldown": case "like_cooldown": value = "Tunggu sebelum mengirim apresiasi lagi."; break;
@@ -136,27 +139,27 @@ namespace Cyvitec.Windows.Services {
         /// login and region calls.
         /// </summary>
         public BackendApiClient() {
-            this._httpClient = new System.Net.Http.HttpClient();
+            _httpClient = new HttpClient();
             // DefaultBaseUrl ends with "/". Without that slash, relative paths would replace the
             // last segment of the base address instead of being appended to it. The appSettings
             // key BackendBaseUrl, when set, points the client at another backend.
             string baseUrl = System.Configuration.ConfigurationManager.AppSettings["BackendBaseUrl"];
-            this._httpClient.BaseAddress = new System.Uri(string.IsNullOrWhiteSpace(baseUrl) ? DefaultBaseUrl : baseUrl);
+            _httpClient.BaseAddress = new Uri(string.IsNullOrWhiteSpace(baseUrl) ? DefaultBaseUrl : baseUrl);
             // The 20-second limit covers the whole request, including reading the buffered body.
             // When it runs out, the call fails with a TaskCanceledException rather than a
             // BackendApiException.
-            this._httpClient.Timeout = System.TimeSpan.FromSeconds(20.0);
-            this._httpClient.DefaultRequestHeaders.UserAgent.ParseAdd("Cyvitec-Windows/0.1");
-            this._httpClient.DefaultRequestHeaders.Add("X-Cyvitec-Client", "windows");
-            this._httpClient.DefaultRequestHeaders.Add("X-Cyvitec-Windows-Protocol", "1");
+            _httpClient.Timeout = TimeSpan.FromSeconds(20.0);
+            _httpClient.DefaultRequestHeaders.UserAgent.ParseAdd("Cyvitec-Windows/0.1");
+            _httpClient.DefaultRequestHeaders.Add("X-Cyvitec-Client", "windows");
+            _httpClient.DefaultRequestHeaders.Add("X-Cyvitec-Windows-Protocol", "1");
         }
-        public async System.Threading.Tasks.Task<Cyvitec.Windows.Models.AuthSession> LoginAsync(string login, string password, System.Threading.CancellationToken cancellationToken) {
+        public async Task<AuthSession> LoginAsync(string login, string password, CancellationToken cancellationToken) {
             LoginRequest request = new LoginRequest();
             request.Login = login;
             request.Password = password;
             string payload = Serialize<LoginRequest>(request);
-            using (System.Net.Http.StringContent content = new System.Net.Http.StringContent(payload, System.Text.Encoding.UTF8, "application/json"))
-            using (HttpResponseMessage response = await this._httpClient.PostAsync("api/v1/auth/login", content, cancellationToken).ConfigureAwait(false)) {
+            using (StringContent content = new StringContent(payload, Encoding.UTF8, "application/json"))
+            using (HttpResponseMessage response = await _httpClient.PostAsync("api/v1/auth/login", content, cancellationToken).ConfigureAwait(false)) {
                 string responseJson = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
                 LoginResponse loginResponse = Deserialize<LoginResponse>(responseJson);
                 // The status and the "ok" flag are checked before the completeness check below. A
@@ -172,23 +175,22 @@ namespace Cyvitec.Windows.Services {
                 if (string.IsNullOrWhiteSpace(loginResponse.Token) || loginResponse.User == null) {
                     throw new BackendApiException("Respons login belum lengkap.", response.StatusCode);
                 }
-                AuthSession session = new AuthSession {
+                return new AuthSession {
                     Token = loginResponse.Token,
                     ExpiresAt = loginResponse.ExpiresAt,
                     User = loginResponse.User
                 };
-                return session;
             }
         }
         /// <summary>
         /// Guest sessions get no user object from the server. The profile is built locally from the
         /// returned nickname, with role "guest" and IsGuest set.
         /// </summary>
-        public async System.Threading.Tasks.Task<Cyvitec.Windows.Models.AuthSession> GuestLoginAsync(string nickname, System.Threading.CancellationToken cancellationToken) {
+        public async Task<AuthSession> GuestLoginAsync(string nickname, CancellationToken cancellationToken) {
             GuestLoginRequest request = new GuestLoginRequest { Nickname = nickname };
             string payload = Serialize<GuestLoginRequest>(request);
-            using (System.Net.Http.StringContent content = new System.Net.Http.StringContent(payload, System.Text.Encoding.UTF8, "application/json"))
-            using (HttpResponseMessage response = await this._httpClient.PostAsync("api/v1/auth/guest", content, cancellationToken).ConfigureAwait(false)) {
+            using (StringContent content = new StringContent(payload, Encoding.UTF8, "application/json"))
+            using (HttpResponseMessage response = await _httpClient.PostAsync("api/v1/auth/guest", content, cancellationToken).ConfigureAwait(false)) {
                 GuestLoginResponse guest = Deserialize<GuestLoginResponse>(await response.Content.ReadAsStringAsync().ConfigureAwait(false));
                 if (!response.IsSuccessStatusCode || guest == null || !guest.Ok) {
                     throw new BackendApiException(ToFriendlyMessage(guest == null ? "invalid_server_response" : guest.Error, response.StatusCode), response.StatusCode);
@@ -208,13 +210,13 @@ namespace Cyvitec.Windows.Services {
         /// The session's profile is put together from the flat fields of the registration response.
         /// Token, username and display name must be present. The other fields may be empty.
         /// </summary>
-        public async System.Threading.Tasks.Task<Cyvitec.Windows.Models.AuthSession> RegisterAsync(RegisterRequest registration, System.Threading.CancellationToken cancellationToken) {
+        public async Task<AuthSession> RegisterAsync(RegisterRequest registration, CancellationToken cancellationToken) {
             if (registration == null) {
-                throw new System.ArgumentNullException("registration");
+                throw new ArgumentNullException("registration");
             }
             string payload = Serialize<RegisterRequest>(registration);
-            using (System.Net.Http.StringContent content = new System.Net.Http.StringContent(payload, System.Text.Encoding.UTF8, "application/json"))
-            using (HttpResponseMessage response = await this._httpClient.PostAsync("api/v1/auth/register", content, cancellationToken).ConfigureAwait(false)) {
+            using (StringContent content = new StringContent(payload, Encoding.UTF8, "application/json"))
+            using (HttpResponseMessage response = await _httpClient.PostAsync("api/v1/auth/register", content, cancellationToken).ConfigureAwait(false)) {
                 string responseJson = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
                 RegisterResponse registerResponse = Deserialize<RegisterResponse>(responseJson);
                 if (!response.IsSuccessStatusCode || registerResponse == null || !registerResponse.Ok) {
@@ -223,7 +225,7 @@ namespace Cyvitec.Windows.Services {
                 if (string.IsNullOrWhiteSpace(registerResponse.Token) || string.IsNullOrWhiteSpace(registerResponse.Username) || string.IsNullOrWhiteSpace(registerResponse.DisplayName)) {
                     throw new BackendApiException("Respons pendaftaran belum lengkap.", response.StatusCode);
                 }
-                AuthSession session = new AuthSession {
+                return new AuthSession {
                     Token = registerResponse.Token,
                     ExpiresAt = registerResponse.ExpiresAt,
                     User = new AccountProfile {
@@ -235,18 +237,17 @@ namespace Cyvitec.Windows.Services {
                         AddressDisplay = registerResponse.AddressDisplay
                     }
                 };
-                return session;
             }
         }
         /// <summary>
         /// Finishes a Google sign-in that GoogleLoginAsync reported as needing profile data. Its
         /// response has the same shape as a normal login.
         /// </summary>
-        public async System.Threading.Tasks.Task<Cyvitec.Windows.Models.AuthSession> CompleteGoogleProfileAsync(GoogleProfileCompletionRequest completion, System.Threading.CancellationToken cancellationToken) {
-            if (completion == null) throw new System.ArgumentNullException("completion");
+        public async Task<AuthSession> CompleteGoogleProfileAsync(GoogleProfileCompletionRequest completion, CancellationToken cancellationToken) {
+            if (completion == null) throw new ArgumentNullException("completion");
             string payload = Serialize<GoogleProfileCompletionRequest>(completion);
             using (StringContent content = new StringContent(payload, Encoding.UTF8, "application/json"))
-            using (HttpResponseMessage response = await this._httpClient.PostAsync("api/v1/auth/google/windows/complete-profile", content, cancellationToken).ConfigureAwait(false)) {
+            using (HttpResponseMessage response = await _httpClient.PostAsync("api/v1/auth/google/windows/complete-profile", content, cancellationToken).ConfigureAwait(false)) {
                 string responseJson = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
                 LoginResponse result = Deserialize<LoginResponse>(responseJson);
                 if (!response.IsSuccessStatusCode || result == null || !result.Ok) {
@@ -260,9 +261,9 @@ namespace Cyvitec.Windows.Services {
         /// Exchanges the Google authorization code and PKCE verifier for a session. The redirect
         /// URI is sent along with them.
         /// </summary>
-        public async System.Threading.Tasks.Task<Cyvitec.Windows.Models.AuthSession> GoogleLoginAsync(GoogleAuthorizationResult authorization, System.Threading.CancellationToken cancellationToken) {
+        public async Task<AuthSession> GoogleLoginAsync(GoogleAuthorizationResult authorization, CancellationToken cancellationToken) {
             if (authorization == null) {
-                throw new System.ArgumentNullException("authorization");
+                throw new ArgumentNullException("authorization");
             }
             GoogleWindowsCodeRequest request = new GoogleWindowsCodeRequest {
                 Code = authorization.Code,
@@ -270,8 +271,8 @@ namespace Cyvitec.Windows.Services {
                 RedirectUri = authorization.RedirectUri
             };
             string payload = Serialize<GoogleWindowsCodeRequest>(request);
-            using (System.Net.Http.StringContent content = new System.Net.Http.StringContent(payload, System.Text.Encoding.UTF8, "application/json"))
-            using (HttpResponseMessage response = await this._httpClient.PostAsync("api/v1/auth/google/windows", content, cancellationToken).ConfigureAwait(false)) {
+            using (StringContent content = new StringContent(payload, Encoding.UTF8, "application/json"))
+            using (HttpResponseMessage response = await _httpClient.PostAsync("api/v1/auth/google/windows", content, cancellationToken).ConfigureAwait(false)) {
                 string responseJson = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
                 LoginResponse loginResponse = Deserialize<LoginResponse>(responseJson);
                 if (!response.IsSuccessStatusCode || loginResponse == null || !loginResponse.Ok) {
@@ -287,27 +288,26 @@ namespace Cyvitec.Windows.Services {
                 if (string.IsNullOrWhiteSpace(loginResponse.Token) || loginResponse.User == null) {
                     throw new BackendApiException("Respons login Google belum lengkap.", response.StatusCode);
                 }
-                AuthSession session = new AuthSession {
+                return new AuthSession {
                     Token = loginResponse.Token,
                     ExpiresAt = loginResponse.ExpiresAt,
                     User = loginResponse.User
                 };
-                return session;
             }
         }
-        public async System.Threading.Tasks.Task<Cyvitec.Windows.Models.AccountProfile> GetProfileAsync(string token, string username, System.Threading.CancellationToken cancellationToken) {
+        public async Task<AccountProfile> GetProfileAsync(string token, string username, CancellationToken cancellationToken) {
             if (string.IsNullOrWhiteSpace(token)) {
-                throw new System.ArgumentException("Token sesi wajib tersedia.", "token");
+                throw new ArgumentException("Token sesi wajib tersedia.", "token");
             }
             if (string.IsNullOrWhiteSpace(username)) {
-                throw new System.ArgumentException("Username wajib tersedia.", "username");
+                throw new ArgumentException("Username wajib tersedia.", "username");
             }
             // The username is trimmed and then escaped as one path segment, so a "/" in it cannot
             // add another segment.
             string path = "api/v1/profiles/by-teamtalk-username/" + Uri.EscapeDataString(username.Trim());
             using (HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Get, path)) {
                 request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
-                using (HttpResponseMessage response = await this._httpClient.SendAsync(request, cancellationToken).ConfigureAwait(false)) {
+                using (HttpResponseMessage response = await _httpClient.SendAsync(request, cancellationToken).ConfigureAwait(false)) {
                     string json = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
                     ProfileUpdateResponse result = Deserialize<ProfileUpdateResponse>(json);
                     // A successful response without a profile is also treated as a failure, so
@@ -324,9 +324,9 @@ namespace Cyvitec.Windows.Services {
         /// side; length limits such as the 160-character status come back from the server as error
         /// codes.
         /// </summary>
-        public async System.Threading.Tasks.Task<Cyvitec.Windows.Models.AccountProfile> UpdateProfileAsync(string token, string displayName, string statusMessage, System.Threading.CancellationToken cancellationToken) {
+        public async Task<AccountProfile> UpdateProfileAsync(string token, string displayName, string statusMessage, CancellationToken cancellationToken) {
             if (string.IsNullOrWhiteSpace(token)) {
-                throw new System.ArgumentException("Token sesi wajib tersedia.", "token");
+                throw new ArgumentException("Token sesi wajib tersedia.", "token");
             }
             ProfileUpdateRequest request = new ProfileUpdateRequest {
                 DisplayName = displayName,
@@ -338,7 +338,7 @@ namespace Cyvitec.Windows.Services {
             using (HttpRequestMessage httpRequest = new HttpRequestMessage(new HttpMethod("PATCH"), "api/v1/me/profile")) {
                 httpRequest.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
                 httpRequest.Content = new StringContent(payload, Encoding.UTF8, "application/json");
-                using (HttpResponseMessage response = await this._httpClient.SendAsync(httpRequest, cancellationToken).ConfigureAwait(false)) {
+                using (HttpResponseMessage response = await _httpClient.SendAsync(httpRequest, cancellationToken).ConfigureAwait(false)) {
                     string responseJson = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
                     ProfileUpdateResponse profileResponse = Deserialize<ProfileUpdateResponse>(responseJson);
                     if (!response.IsSuccessStatusCode || profileResponse == null || !profileResponse.Ok || profileResponse.Profile == null) {
@@ -352,8 +352,8 @@ namespace Cyvitec.Windows.Services {
         /// This reads a static JSON file without a token. An empty province list counts as a
         /// failure, so callers always get at least one province.
         /// </summary>
-        public async System.Threading.Tasks.Task<Cyvitec.Windows.Models.RegionCatalog> GetRegionsAsync(System.Threading.CancellationToken cancellationToken) {
-            using (HttpResponseMessage response = await this._httpClient.GetAsync("static/cyvitec_indonesia_regions.json", cancellationToken).ConfigureAwait(false)) {
+        public async Task<RegionCatalog> GetRegionsAsync(CancellationToken cancellationToken) {
+            using (HttpResponseMessage response = await _httpClient.GetAsync("static/cyvitec_indonesia_regions.json", cancellationToken).ConfigureAwait(false)) {
                 RegionCatalog data = Deserialize<RegionCatalog>(await response.Content.ReadAsStringAsync().ConfigureAwait(false));
                 if (!response.IsSuccessStatusCode || data == null || data.Provinces == null || data.Provinces.Count == 0) {
                     throw new BackendApiException("Daftar wilayah Indonesia belum dapat dimuat.", response.StatusCode);
@@ -364,13 +364,13 @@ namespace Cyvitec.Windows.Services {
         /// <summary>
         /// Guest sessions return only a nickname, with role "guest".
         /// </summary>
-        public async System.Threading.Tasks.Task<Cyvitec.Windows.Models.AccountProfile> GetMeAsync(string token, System.Threading.CancellationToken cancellationToken) {
+        public async Task<AccountProfile> GetMeAsync(string token, CancellationToken cancellationToken) {
             if (string.IsNullOrWhiteSpace(token)) {
-                throw new System.ArgumentException("Token sesi wajib tersedia.", "token");
+                throw new ArgumentException("Token sesi wajib tersedia.", "token");
             }
             using (HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Get, "api/v1/me")) {
                 request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
-                using (HttpResponseMessage response = await this._httpClient.SendAsync(request, cancellationToken).ConfigureAwait(false)) {
+                using (HttpResponseMessage response = await _httpClient.SendAsync(request, cancellationToken).ConfigureAwait(false)) {
                     MeResponse meResponse = Deserialize<MeResponse>(await response.Content.ReadAsStringAsync().ConfigureAwait(false));
                     if (!response.IsSuccessStatusCode || meResponse == null || !meResponse.Ok) {
                         throw new BackendApiException(ToFriendlyMessage(meResponse == null ? "invalid_server_response" : meResponse.Error, response.StatusCode), response.StatusCode);
@@ -385,13 +385,13 @@ namespace Cyvitec.Windows.Services {
                 }
             }
         }
-        public async System.Threading.Tasks.Task<Cyvitec.Windows.Models.ServerSummary[]> GetServersAsync(string token, System.Threading.CancellationToken cancellationToken) {
+        public async Task<ServerSummary[]> GetServersAsync(string token, CancellationToken cancellationToken) {
             if (string.IsNullOrWhiteSpace(token)) {
-                throw new System.ArgumentException("Token sesi wajib tersedia.", "token");
+                throw new ArgumentException("Token sesi wajib tersedia.", "token");
             }
             using (HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Get, "api/v1/servers")) {
                 request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
-                using (HttpResponseMessage response = await this._httpClient.SendAsync(request, cancellationToken).ConfigureAwait(false)) {
+                using (HttpResponseMessage response = await _httpClient.SendAsync(request, cancellationToken).ConfigureAwait(false)) {
                     ServerListResponse servers = Deserialize<ServerListResponse>(await response.Content.ReadAsStringAsync().ConfigureAwait(false));
                     if (!response.IsSuccessStatusCode || servers == null || !servers.Ok) {
                         throw new BackendApiException(ToFriendlyMessage(servers == null ? "invalid_server_response" : servers.Error, response.StatusCode), response.StatusCode);
@@ -401,19 +401,19 @@ namespace Cyvitec.Windows.Services {
                 }
             }
         }
-        public async System.Threading.Tasks.Task<Cyvitec.Windows.Models.ServerConnectConfig> GetServerConnectConfigAsync(string token, int serverId, System.Threading.CancellationToken cancellationToken) {
+        public async Task<ServerConnectConfig> GetServerConnectConfigAsync(string token, int serverId, CancellationToken cancellationToken) {
             if (string.IsNullOrWhiteSpace(token)) {
-                throw new System.ArgumentException("Token sesi wajib tersedia.", "token");
+                throw new ArgumentException("Token sesi wajib tersedia.", "token");
             }
             if (serverId <= 0) {
-                throw new System.ArgumentOutOfRangeException("serverId");
+                throw new ArgumentOutOfRangeException("serverId");
             }
             // This endpoint takes a POST with an empty JSON object even though nothing is sent in
             // it.
             using (HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Post, "api/v1/servers/" + serverId.ToString() + "/connect-config")) {
                 request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
                 request.Content = new StringContent("{}", Encoding.UTF8, "application/json");
-                using (HttpResponseMessage response = await this._httpClient.SendAsync(request, cancellationToken).ConfigureAwait(false)) {
+                using (HttpResponseMessage response = await _httpClient.SendAsync(request, cancellationToken).ConfigureAwait(false)) {
                     ServerConnectConfigResponse result = Deserialize<ServerConnectConfigResponse>(await response.Content.ReadAsStringAsync().ConfigureAwait(false));
                     if (!response.IsSuccessStatusCode || result == null || !result.Ok || result.Server == null) {
                         throw new BackendApiException(ToFriendlyMessage(result == null ? "invalid_server_response" : result.Error, response.StatusCode), response.StatusCode);
@@ -427,16 +427,16 @@ namespace Cyvitec.Windows.Services {
                 }
             }
         }
-        public async System.Threading.Tasks.Task<Cyvitec.Windows.Models.ChannelListResponse> GetChannelsAsync(string token, int serverId, System.Threading.CancellationToken cancellationToken) {
+        public async Task<ChannelListResponse> GetChannelsAsync(string token, int serverId, CancellationToken cancellationToken) {
             if (string.IsNullOrWhiteSpace(token)) {
-                throw new System.ArgumentException("Token sesi wajib tersedia.", "token");
+                throw new ArgumentException("Token sesi wajib tersedia.", "token");
             }
             if (serverId <= 0) {
-                throw new System.ArgumentOutOfRangeException("serverId");
+                throw new ArgumentOutOfRangeException("serverId");
             }
             using (HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Get, "api/v1/channels?server_id=" + serverId.ToString())) {
                 request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
-                using (HttpResponseMessage response = await this._httpClient.SendAsync(request, cancellationToken).ConfigureAwait(false)) {
+                using (HttpResponseMessage response = await _httpClient.SendAsync(request, cancellationToken).ConfigureAwait(false)) {
                     ChannelListResponse channels = Deserialize<ChannelListResponse>(await response.Content.ReadAsStringAsync().ConfigureAwait(false));
                     if (!response.IsSuccessStatusCode || channels == null || !channels.Ok) {
                         throw new BackendApiException(ToFriendlyMessage(channels == null ? "invalid_channel_response" : channels.Error, response.StatusCode), response.StatusCode);
@@ -445,15 +445,15 @@ namespace Cyvitec.Windows.Services {
                 }
             }
         }
-        public async System.Threading.Tasks.Task<Cyvitec.Windows.Models.ChannelRosterResponse> GetChannelRosterAsync(string token, int serverId, Cyvitec.Windows.Models.ChannelModel channel, System.Threading.CancellationToken cancellationToken) {
+        public async Task<ChannelRosterResponse> GetChannelRosterAsync(string token, int serverId, ChannelModel channel, CancellationToken cancellationToken) {
             if (string.IsNullOrWhiteSpace(token)) {
-                throw new System.ArgumentException("Token sesi wajib tersedia.", "token");
+                throw new ArgumentException("Token sesi wajib tersedia.", "token");
             }
             if (serverId <= 0) {
-                throw new System.ArgumentOutOfRangeException("serverId");
+                throw new ArgumentOutOfRangeException("serverId");
             }
             if (channel == null || channel.Id <= 0) {
-                throw new System.ArgumentException("Channel tidak valid.", "channel");
+                throw new ArgumentException("Channel tidak valid.", "channel");
             }
             // Unlike ChannelQuery, a blank ChannelKey also falls back to Name here. The roster
             // request can therefore send a different key than ChannelQuery would for the same
@@ -474,20 +474,20 @@ namespace Cyvitec.Windows.Services {
         /// <summary>
         /// Both ids must be positive before any request is made.
         /// </summary>
-        public async System.Threading.Tasks.Task<Cyvitec.Windows.Models.ChannelPresentation> GetPresentationAsync(string token, int serverId, int channelId, System.Threading.CancellationToken cancellationToken) {
+        public async Task<ChannelPresentation> GetPresentationAsync(string token, int serverId, int channelId, CancellationToken cancellationToken) {
             if (string.IsNullOrWhiteSpace(token)) {
-                throw new System.ArgumentException("Token sesi wajib tersedia.", "token");
+                throw new ArgumentException("Token sesi wajib tersedia.", "token");
             }
             if (serverId <= 0) {
-                throw new System.ArgumentOutOfRangeException("serverId");
+                throw new ArgumentOutOfRangeException("serverId");
             }
             if (channelId <= 0) {
-                throw new System.ArgumentOutOfRangeException("channelId");
+                throw new ArgumentOutOfRangeException("channelId");
             }
             string path = "api/v1/presentation?server_id=" + serverId.ToString() + "&channel_id=" + channelId.ToString();
             using (HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Get, path)) {
                 request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
-                using (HttpResponseMessage response = await this._httpClient.SendAsync(request, cancellationToken).ConfigureAwait(false)) {
+                using (HttpResponseMessage response = await _httpClient.SendAsync(request, cancellationToken).ConfigureAwait(false)) {
                     ChannelPresentation presentation = Deserialize<ChannelPresentation>(await response.Content.ReadAsStringAsync().ConfigureAwait(false));
                     if (!response.IsSuccessStatusCode || presentation == null || !presentation.Ok) {
                         throw new BackendApiException(ToFriendlyMessage(presentation == null ? "invalid_presentation_response" : presentation.Error, response.StatusCode), response.StatusCode);
@@ -502,7 +502,7 @@ namespace Cyvitec.Windows.Services {
         /// the raw code. A null or blank code gives the numeric status instead, e.g. 502 gives
         /// "Backend mengembalikan status 502.".
         /// </summary>
-        private static string ToFriendlyMessage(string error, System.Net.HttpStatusCode statusCode) {
+        private static string ToFriendlyMessage(string error, HttpStatusCode statusCode) {
             switch (error) {
                 case "invalid_credentials":
                     return "Username/email atau password tidak benar.";
@@ -603,9 +603,9 @@ namespace Cyvitec.Windows.Services {
         /// instance, will fail.
         /// </summary>
         public void Dispose() {
-            this._httpClient.Dispose();
+            _httpClient.Dispose();
         }
         public const string DefaultBaseUrl = "https://cyvitec.example/";
-        private readonly System.Net.Http.HttpClient _httpClient;
+        private readonly HttpClient _httpClient;
     }
 }
