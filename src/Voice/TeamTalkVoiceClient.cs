@@ -654,10 +654,10 @@ namespace Cyvitec.Windows.Voice
                 // For local audio, the speaker level is driven only while this client is itself
                 // the active speaker; for a remote user, only while that user is the watched
                 // active speaker and receiving is not blocked.
-                bool watchingRemote = ActiveSpeaker != null && !ActiveSpeaker.IsOutsideAudioRoom && (local ?
+                bool watchingSpeaker = ActiveSpeaker != null && !ActiveSpeaker.IsOutsideAudioRoom && (local ?
                     watchingLocal && ActiveSpeaker.Id == MyUserId :
                     !_rxBlocked && _audioBlockUsers.Contains(userId) && ActiveSpeaker.Id == userId);
-                if (!watchingLocal && !watchingRemote) return;
+                if (!watchingLocal && !watchingSpeaker) return;
                 long sampleCount = (long)audio.nSamples * audio.nChannels;
                 // Caps the copy at 384000 samples (nSamples times nChannels) so a bad header
                 // cannot force an unbounded buffer allocation; the product is computed in long so
@@ -680,7 +680,7 @@ namespace Cyvitec.Windows.Voice
                 }
                 // Local blocks that are watched only for the meter stop here, leaving the active
                 // speaker level untouched.
-                if (!watchingRemote)
+                if (!watchingSpeaker)
                     return;
                 _smoothedAmplitude = VoiceAmplitude.Smooth(_smoothedAmplitude, VoiceAmplitude.Measure(_pcmBuffer, length));
                 // The smoothed amplitude is scaled to a 0-100 level, for example 0.257 gives 26.
@@ -721,7 +721,7 @@ namespace Cyvitec.Windows.Voice
             // A selected private room is reported as its parent, so ActiveChannel points to the
             // listed channel.
             selectedId = VisibleChannelId(selectedId);
-            var modelsSource = new List<ChannelModel>();
+            var models = new List<ChannelModel>();
             foreach (var channel in nativeChannels.Where(item => !_privateParents.ContainsKey(item.nChannelID)).OrderBy(item => item.nChannelID))
             {
                 User[] users;
@@ -729,7 +729,7 @@ namespace Cyvitec.Windows.Voice
                 foreach (int privateId in _privateParents.Where(item => item.Value == channel.nChannelID).Select(item => item.Key))
                     if (_teamTalk.GetChannelUsers(privateId, out users) && users != null) count += users.Length;
                 ChannelModel meta; _channelMetadata.TryGetValue(channel.nChannelID, out meta);
-                modelsSource.Add(new ChannelModel { Id = channel.nChannelID, IsRoot = channel.nParentID == 0,
+                models.Add(new ChannelModel { Id = channel.nChannelID, IsRoot = channel.nParentID == 0,
                     ServerName = _config == null ? null : _config.Name,
                     Code = meta != null && !string.IsNullOrWhiteSpace(meta.Code) ? meta.Code : "CH" + channel.nChannelID.ToString("000"),
                     Name = meta != null && !string.IsNullOrWhiteSpace(meta.Name) ? meta.Name : string.IsNullOrWhiteSpace(channel.szName) ? "ROOT CH" : channel.szName,
@@ -741,7 +741,7 @@ namespace Cyvitec.Windows.Voice
             }
             // Channels are sorted by Code, which is the metadata code or "CH" plus the zero-padded
             // id, for example "CH007", then merged into Channels in place.
-            var ordered = modelsSource.OrderBy(item => item.Code, StringComparer.OrdinalIgnoreCase).ToList();
+            var ordered = models.OrderBy(item => item.Code, StringComparer.OrdinalIgnoreCase).ToList();
             foreach (var stale in Channels.Where(item => !ordered.Any(next => next.Id == item.Id)).ToArray()) Channels.Remove(stale);
             for (int i = 0; i < ordered.Count; i++)
             {
@@ -818,8 +818,8 @@ namespace Cyvitec.Windows.Voice
             var list = new List<User>(users);
             // Adds users from the visible channel and its private rooms, skipping the native room
             // that was already read.
-            foreach (int parentId in _privateParents.Where(item => item.Value == visibleId).Select(item => item.Key).Concat(new[] { visibleId }).Where(id => id != channelId))
-                if (_teamTalk.GetChannelUsers(parentId, out users) && users != null) list.AddRange(users);
+            foreach (int roomId in _privateParents.Where(item => item.Value == visibleId).Select(item => item.Key).Concat(new[] { visibleId }).Where(id => id != channelId))
+                if (_teamTalk.GetChannelUsers(roomId, out users) && users != null) list.AddRange(users);
             // A user can show up more than once across rooms, so only the first entry for each id
             // is kept.
             users = list.GroupBy(user => user.nUserID).Select(group => group.First()).ToArray();
