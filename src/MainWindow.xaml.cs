@@ -75,9 +75,6 @@ namespace Cyvitec.Windows
         private readonly Brush _pttActiveBrush = new SolidColorBrush(Color.FromRgb(0, 117, 126));
         private readonly PresentationCacheService _presentationCache = new PresentationCacheService();
         private readonly AudioControlState _audio = new AudioControlState();
-        private bool _sessionOutputMuted { get { return _audio.OutputMuted; } set { _audio.OutputMuted = value; } }
-        private bool _sessionInputMuted { get { return _audio.InputMuted; } set { _audio.InputMuted = value; } }
-        private bool _txOutputMuted { get { return _audio.TxOutputMuted; } set { _audio.TxOutputMuted = value; } }
         private sealed class InteractionContext
         {
             public int Server;
@@ -1671,21 +1668,21 @@ namespace Cyvitec.Windows
         {
             var button = sender as Button;
             var tag = button == null ? string.Empty : button.Tag as string;
-            if (tag == "output") _sessionOutputMuted = !_sessionOutputMuted;
-            else if (tag == "input") _sessionInputMuted = !_sessionInputMuted;
-            else if (tag == "tx_output") _txOutputMuted = !_txOutputMuted;
+            if (tag == "output") _audio.OutputMuted = !_audio.OutputMuted;
+            else if (tag == "input") _audio.InputMuted = !_audio.InputMuted;
+            else if (tag == "tx_output") _audio.TxOutputMuted = !_audio.TxOutputMuted;
             RefreshRuntimeMuteButtons();
             ApplyRuntimeAudioLevels();
         }
         private void RefreshRuntimeMuteButtons()
         {
             if (SessionOutputMuteButton == null) return;
-            SessionOutputMuteButton.Content = _sessionOutputMuted ? "🔇" : "🔊";
-            SessionInputMuteButton.Content = _sessionInputMuted ? "🚫" : "🎙";
-            TxOutputMuteButton.Content = _txOutputMuted ? "🔇" : "🔊";
-            SessionOutputMuteButton.BorderBrush = _sessionOutputMuted ? new SolidColorBrush(Color.FromRgb(255, 104, 104)) : new SolidColorBrush(Color.FromRgb(59, 122, 131));
-            SessionInputMuteButton.BorderBrush = _sessionInputMuted ? new SolidColorBrush(Color.FromRgb(255, 104, 104)) : new SolidColorBrush(Color.FromRgb(59, 122, 131));
-            TxOutputMuteButton.BorderBrush = _txOutputMuted ? new SolidColorBrush(Color.FromRgb(255, 104, 104)) : new SolidColorBrush(Color.FromRgb(59, 122, 131));
+            SessionOutputMuteButton.Content = _audio.OutputMuted ? "🔇" : "🔊";
+            SessionInputMuteButton.Content = _audio.InputMuted ? "🚫" : "🎙";
+            TxOutputMuteButton.Content = _audio.TxOutputMuted ? "🔇" : "🔊";
+            SessionOutputMuteButton.BorderBrush = _audio.OutputMuted ? new SolidColorBrush(Color.FromRgb(255, 104, 104)) : new SolidColorBrush(Color.FromRgb(59, 122, 131));
+            SessionInputMuteButton.BorderBrush = _audio.InputMuted ? new SolidColorBrush(Color.FromRgb(255, 104, 104)) : new SolidColorBrush(Color.FromRgb(59, 122, 131));
+            TxOutputMuteButton.BorderBrush = _audio.TxOutputMuted ? new SolidColorBrush(Color.FromRgb(255, 104, 104)) : new SolidColorBrush(Color.FromRgb(59, 122, 131));
         }
         private void ApplyRuntimeAudioLevels()
         {
