@@ -2,6 +2,6 @@ using System.Windows;
 
 namespace Cyvitec.Windows;
 
-public partial class App : System.Windows.Application
+public partial class App : Application
 {
 }

@@ -46,7 +46,7 @@ namespace Cyvitec.Windows
                 var preview = new Image { Height = 150, Stretch = Stretch.UniformToFill };
                 // A black border laid over the image simulates dimming: its opacity is the dim
                 // fraction, so dim 20 gives opacity 0.2.
-                var shade = new System.Windows.Controls.Border { Background = Brushes.Black, IsHitTestVisible = false };
+                var shade = new Border { Background = Brushes.Black, IsHitTestVisible = false };
                 var stage = new Grid { Height = 150, ClipToBounds = true, Background = Brushes.Black, Margin = new Thickness(0, 8, 0, 8) };
                 stage.Children.Add(preview);
                 stage.Children.Add(shade);

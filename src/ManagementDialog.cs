@@ -117,8 +117,8 @@ namespace Cyvitec.Windows
             root.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
             root.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
             root.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-            var topBar = new System.Windows.Controls.DockPanel { Background = new SolidColorBrush(Color.FromRgb(7, 12, 15)) };
-            var close = new System.Windows.Controls.Button
+            var topBar = new DockPanel { Background = new SolidColorBrush(Color.FromRgb(7, 12, 15)) };
+            var close = new Button
             {
                 Content = "×",
                 Width = 36,
@@ -131,7 +131,7 @@ namespace Cyvitec.Windows
             // Without this the chrome caption would swallow clicks on the custom close button.
             System.Windows.Shell.WindowChrome.SetIsHitTestVisibleInChrome(close, true);
             close.Click += (_, __) => Close();
-            System.Windows.Controls.DockPanel.SetDock(close, System.Windows.Controls.Dock.Right);
+            DockPanel.SetDock(close, Dock.Right);
             topBar.Children.Add(close);
             topBar.Children.Add(new TextBlock
             {
@@ -245,9 +245,9 @@ namespace Cyvitec.Windows
 
         protected Slider SliderField(string title, int value, int minimum, int maximum)
         {
-            var header = new System.Windows.Controls.DockPanel { Margin = new Thickness(0, 11, 0, 2) };
+            var header = new DockPanel { Margin = new Thickness(0, 11, 0, 2) };
             var number = new TextBlock { Foreground = Brushes.White, FontWeight = FontWeights.SemiBold };
-            System.Windows.Controls.DockPanel.SetDock(number, System.Windows.Controls.Dock.Right);
+            DockPanel.SetDock(number, Dock.Right);
             header.Children.Add(number);
             header.Children.Add(new TextBlock { Text = title, Foreground = Brushes.Cyan });
             Form.Children.Add(header);

@@ -232,7 +232,7 @@ namespace Cyvitec.Windows
             // wParam of a key message carries the virtual-key code, so it is converted to a WPF
             // Key here. The Alt key arrives as WM_SYSKEYDOWN, which is why both system and plain
             // messages are accepted.
-            Key key = System.Windows.Input.KeyInterop.KeyFromVirtualKey(wParam.ToInt32());
+            Key key = KeyInterop.KeyFromVirtualKey(wParam.ToInt32());
             if (message == WM_KEYUP || message == WM_SYSKEYUP)
             {
                 if (IsModifierKey(key) && _recordedModifiers != ModifierKeys.None)
@@ -349,7 +349,7 @@ namespace Cyvitec.Windows
             // The focus call is repeated at Input priority because the mouse press that started
             // capture can move focus again after this method returns. The flag check skips it if
             // capture already ended.
-            Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Input, new System.Action(() =>
+            Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Input, new Action(() =>
             {
                 if (_capturingHotkey)
                 {

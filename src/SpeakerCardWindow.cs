@@ -22,7 +22,7 @@ public sealed class SpeakerCardWindow : Window
         MinWidth = 310;
         // Caps the height to the work area so the borderless window never extends under the
         // taskbar; the scroller in row 1 takes the overflow.
-        MaxHeight = System.Windows.SystemParameters.WorkArea.Height;
+        MaxHeight = SystemParameters.WorkArea.Height;
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
         WindowStyle = WindowStyle.None;
         ResizeMode = ResizeMode.CanResize;
@@ -86,5 +86,5 @@ public sealed class SpeakerCardWindow : Window
         var close = new Button { Content = "TUTUP", Margin = new Thickness(0, 8, 0, 0) };
         close.Click += (_, _) => Close(); panel.Children.Add(close);
     }
-    private static TextBlock Label(string text, double size, System.Windows.Media.Brush color) => new() { Text = text, FontSize = size, Foreground = color, TextAlignment = TextAlignment.Center, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 3, 0, 3) };
+    private static TextBlock Label(string text, double size, Brush color) => new() { Text = text, FontSize = size, Foreground = color, TextAlignment = TextAlignment.Center, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 3, 0, 3) };
 }

@@ -17,7 +17,7 @@ public sealed class StageReactionWindow : Window
     public StageReactionWindow(bool vip, Func<int, Task<string>> send)
     {
         Title = "Aksi Panggung"; Width = 460; Height = 470; MinWidth = 350;
-        MaxHeight = System.Windows.SystemParameters.WorkArea.Height;
+        MaxHeight = SystemParameters.WorkArea.Height;
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
         WindowStyle = WindowStyle.None; ResizeMode = ResizeMode.CanResize;
         System.Windows.Shell.WindowChrome.SetWindowChrome(this, new System.Windows.Shell.WindowChrome { CaptionHeight = 32, ResizeBorderThickness = new Thickness(6), GlassFrameThickness = new Thickness(0), UseAeroCaptionButtons = false });

@@ -28,7 +28,7 @@ public sealed class UserProfileWindow : Window
         Width = 420;
         Height = 640;
         MinWidth = 320;
-        MaxHeight = System.Windows.SystemParameters.WorkArea.Height;
+        MaxHeight = SystemParameters.WorkArea.Height;
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
         WindowStyle = WindowStyle.None;
         ResizeMode = ResizeMode.CanResize;
